@@ -1,0 +1,19 @@
+// Stand-in for Vintage Story's API (Vintagestory.API.Common.Entities): the player's entity, written from how the stove calls it.
+namespace Vintagestory.API.Common.Entities
+{
+    public class Entity
+    {
+        public EntityControls Controls = new EntityControls();
+        public EntityPos Pos = new EntityPos();
+    }
+
+    public class EntityControls
+    {
+        public bool CtrlKey;
+    }
+
+    public class EntityPos
+    {
+        public double X, Y, Z;
+    }
+}
