@@ -70,7 +70,7 @@ namespace Vintagestory.Host
 
             blockEntity = NewBlockEntity();
             blockEntity.Initialize(this);
-            output.AppendLine($"placed {block.Code} at {pos.X},{pos.Y},{pos.Z} with {blockEntity.GetType().Name} ({(blockEntity as BlockEntityDisplay)?.Inventory.Count} slots)");
+            output.AppendLine($"placed {block.Code} at {pos} with {blockEntity.GetType().Name} ({(blockEntity as BlockEntityDisplay)?.Inventory.Count} slots)");
         }
 
         private static JsonNode ReadJson(string file) => JsonNode.Parse(File.ReadAllText(file), null, jsonOptions);
