@@ -27,7 +27,7 @@ namespace daldania
         private float fuelBurnTime;
         private float maxFuelBurnTime;
         private bool isBurning = false;
-        private const float HAF = 28f; // Heat Acceleration Factor used to calculate how fast temperature changes
+        private const float heatAccelerationFactor = 28f; // used to calculate how fast temperature changes
 
         // New firewood system
         private int firewoodCount = 0;
@@ -260,7 +260,7 @@ namespace daldania
         {
             float diff = Math.Abs(fromTemp - toTemp);
 
-            float changeSpeed = dt + dt * (diff / HAF);
+            float changeSpeed = dt + dt * (diff / heatAccelerationFactor);
 
             if (diff < changeSpeed)
             {
