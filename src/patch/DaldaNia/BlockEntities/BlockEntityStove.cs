@@ -29,7 +29,7 @@ namespace daldania
         private bool isBurning = false;
         private const float heatAccelerationFactor = 28f; // used to calculate how fast temperature changes
 
-        // New firewood system
+        // Firewood
         private int firewoodCount = 0;
         private const int maxFirewood = 10;
 
@@ -57,7 +57,7 @@ namespace daldania
         private bool[] hasItemMesh = new bool[4]; // Tracks if an item is being rendered
         #endregion
 
-        #region temp
+        #region Temperature
         private float stoveTemperature = 20f; // start at room temp
         private float maxTemperature = 700f;
         #endregion
@@ -78,12 +78,9 @@ namespace daldania
         {
             "potash",
             "candle",
-            "glueportion-pitch-hot",  // <--- BLOCK THIS
+            "glueportion-pitch-hot",
             "leather-sturdy-plain"
         };
-        #endregion
-
-        #region Just Particles
         #endregion
 
         public override void Initialize(ICoreAPI api)
