@@ -750,7 +750,7 @@ namespace daldania
             
             doorOpenMesh = GenMesh(new AssetLocation("daldania:shapes/block/stovedooropen.json"));
             doorClosedMesh = GenMesh(new AssetLocation("daldania:shapes/block/stovedoorclosed.json"));
-            doorOpenMesh.Rotate(new Vec3f(0.5f, 0, 0.5f), 0, Block.Shape.rotateY * GameMath.DEG2RAD, 0); ;
+            doorOpenMesh.Rotate(new Vec3f(0.5f, 0, 0.5f), 0, Block.Shape.rotateY * GameMath.DEG2RAD, 0);
             doorClosedMesh.Rotate(new Vec3f(0.5f, 0, 0.5f), 0, Block.Shape.rotateY * GameMath.DEG2RAD, 0);
 
             fireMeshEmpty = GenMesh(new AssetLocation("game:shapes/block/wood/firepit/extinct-normal.json"));
@@ -871,7 +871,7 @@ namespace daldania
                     case 0: break;
                 }
                 tfMatrices[i] = new Matrixf()
-                    .RotateYDeg((float)(90 * rot))
+                    .RotateYDeg(90 * rot)
                     .Translate(x, y, z)
                     .Scale(1.0f, 1.0f, 1.0f)
                     .Values;
@@ -918,7 +918,7 @@ namespace daldania
         {
             if (Api == null)
             {
-                Api?.World.Logger.Error("[Stove] API is null when trying to generate mesh for: " + (string)assetLocation);
+                Api?.World.Logger.Error("[Stove] API is null when trying to generate mesh for: " + assetLocation);
                 return new MeshData(true);
             }
             if (Api.Side != EnumAppSide.Client)
@@ -943,7 +943,7 @@ namespace daldania
 
             if (shape == null)
             {
-                Api.World.Logger.Error("[Stove] Failed to load shape: " + (string)assetLocation);
+                Api.World.Logger.Error("[Stove] Failed to load shape: " + assetLocation);
                 return new MeshData(true);
             }
 
