@@ -69,9 +69,6 @@ namespace Vintagestory.API.Common
     {
         public BlockPos Position;
         public int SelectionBoxIndex;
-        public bool DidOffset;
-        public BlockFacing Face;
-        public Vec3d HitPosition;
     }
 
     public abstract class ModSystem

@@ -4,16 +4,10 @@ namespace Vintagestory.API.Common.Entities
     public class Entity
     {
         public EntityControls Controls = new EntityControls();
-        public EntityPos Pos = new EntityPos();
     }
 
     public class EntityControls
     {
         public bool CtrlKey;
-    }
-
-    public class EntityPos
-    {
-        public double X, Y, Z;
     }
 }

@@ -32,7 +32,6 @@ namespace Vintagestory.Host
         private readonly List<ItemStack> ground = new List<ItemStack>();
         private readonly BlockPos pos = new BlockPos(0, 1, 0);
         private Block block;
-        private JsonArray selectionBoxes;
         private BlockEntity blockEntity;
         private int particles;
 
@@ -129,7 +128,6 @@ namespace Vintagestory.Host
             if (block == null && loaded.EntityClass != null)
             {
                 block = loaded;
-                selectionBoxes = blockType["selectionBoxes"].AsArray();
             }
         }
 
@@ -208,16 +206,13 @@ namespace Vintagestory.Host
             output.AppendLine("holding " + (hand.Itemstack?.ToString() ?? "nothing"));
         }
 
-        // The player looks at a selection box of the placed block, and hits its centre
+        // The player looks at a selection box of the placed block
         private BlockSelection Select(int box)
         {
-            JsonNode cuboid = selectionBoxes[box];
             player.CurrentBlockSelection = new BlockSelection
             {
                 Position = pos,
-                SelectionBoxIndex = box,
-                Face = BlockFacing.UP,
-                HitPosition = new Vec3d(((double)cuboid["x1"] + (double)cuboid["x2"]) / 2, ((double)cuboid["y1"] + (double)cuboid["y2"]) / 2, ((double)cuboid["z1"] + (double)cuboid["z2"]) / 2)
+                SelectionBoxIndex = box
             };
             return player.CurrentBlockSelection;
         }

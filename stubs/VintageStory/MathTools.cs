@@ -14,28 +14,9 @@ namespace Vintagestory.API.MathTools
             Z = z;
         }
 
-        public BlockPos AddCopy(BlockFacing facing) => new BlockPos(X + facing.NormalX, Y + facing.NormalY, Z + facing.NormalZ);
-
         public Vec3d ToVec3d() => new Vec3d(X, Y, Z);
 
         public override string ToString() => X + "," + Y + "," + Z;
-    }
-
-    public class BlockFacing
-    {
-        public static readonly BlockFacing UP = new BlockFacing(0, 1, 0);
-        public static readonly BlockFacing DOWN = new BlockFacing(0, -1, 0);
-
-        public readonly int NormalX, NormalY, NormalZ;
-
-        private BlockFacing(int normalX, int normalY, int normalZ)
-        {
-            NormalX = normalX;
-            NormalY = normalY;
-            NormalZ = normalZ;
-        }
-
-        public BlockFacing Opposite => this == UP ? DOWN : UP;
     }
 
     public class Vec3d

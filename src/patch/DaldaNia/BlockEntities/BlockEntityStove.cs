@@ -338,10 +338,9 @@ namespace daldania
                         }
                     }
                 }
-                var sound = new AssetLocation("sounds/player/build");
                 if (TryPut(playerSlot, blockSel, byPlayer))
                 {
-                    Api.World.PlaySoundAt((sound != null ? sound : new AssetLocation("sounds/player/build")), byPlayer.Entity, byPlayer);
+                    Api.World.PlaySoundAt(new AssetLocation("sounds/player/build"), byPlayer.Entity, byPlayer);
                     return true;
                 }
                 return false;
@@ -515,11 +514,6 @@ namespace daldania
 
                 if (quantity > 0)
                 {
-                    BlockPos pos = blockSel.DidOffset ? blockSel.Position : blockSel.Position.AddCopy(blockSel.Face.Opposite);
-                    double dx = player.Entity.Pos.X - (pos.X + blockSel.HitPosition.X);
-                    double dz = (player.Entity.Pos.Z - (pos.Z + blockSel.HitPosition.Z));
-                    double angle = Math.Atan2(dx, dz);
-
                     MarkDirty();
                 }
 
