@@ -178,7 +178,7 @@ namespace daldania
                 if (stack == null) continue;
 
                 var combProps = stack.Collectible?.CombustibleProps;
-                string props = stack.Collectible?.CombustibleProps?.SmeltingType.ToString() ?? "none";
+                string smeltingType = stack.Collectible?.CombustibleProps?.SmeltingType.ToString() ?? "none";
 
                 if (stack != null)
                 {
@@ -221,7 +221,7 @@ namespace daldania
                     }
                 }
 
-                if (props == "Cook")
+                if (smeltingType == "Cook")
                 {
                     float itemTemperature = stack.Collectible.GetTemperature(Api.World, stack);
                     float newTemperature = changeTemperature(itemTemperature, stoveTemperature, dt);
