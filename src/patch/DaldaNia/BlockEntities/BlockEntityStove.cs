@@ -607,8 +607,8 @@ namespace daldania
                         slot.TakeOut(1);
                     } else if (isLiquid)
                     {
-                        slotIngredients[index - 1][bestIndex].StackSize += maxFirewood;
-                        source.TryTakeContent(slot.Itemstack, maxFirewood);      
+                        slotIngredients[index - 1][bestIndex].StackSize += 10;
+                        source.TryTakeContent(slot.Itemstack, 10);      
                     }
 
                     stackUpdated = true;
@@ -628,7 +628,7 @@ namespace daldania
                         slotIngredients[index - 1].Add(newStack);
                     } else
                     {
-                        liquidStack = source.TryTakeContent(slot.Itemstack, maxFirewood);
+                        liquidStack = source.TryTakeContent(slot.Itemstack, 10);
                         slotIngredients[index - 1].Add(liquidStack);
                     }
                 }
