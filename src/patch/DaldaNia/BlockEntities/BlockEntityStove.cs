@@ -51,7 +51,7 @@ namespace daldania
 
         public override InventoryBase Inventory => inventory;
 
-        #region Cooking properties and cookbook
+        #region Cooking progress and item meshes
         private float[] cookingProgress = new float[4];
         private MeshData[] itemMeshes = new MeshData[4]; // Stores item meshes
         private bool[] hasItemMesh = new bool[4]; // Tracks if an item is being rendered
